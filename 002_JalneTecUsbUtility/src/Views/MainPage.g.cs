@@ -1,0 +1,18 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace JalneTec.UsbUtility.Views
+{
+    public sealed partial class MainPage : Page
+    {
+        /// <summary>
+        /// Items panel of the health list: a vertical stack with a small gap between rows.
+        /// </summary>
+        private static ItemsPanelTemplate CreateHealthItemsPanelTemplate()
+        {
+            return new ItemsPanelTemplate(() => new StackPanel
+            {
+                Spacing = 4D,
+            });
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace JalneTec.UsbUtility.Views
+{
+    public sealed partial class RdmPane : global::Microsoft.UI.Xaml.Controls.UserControl
+    {
+        public RdmPane()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
