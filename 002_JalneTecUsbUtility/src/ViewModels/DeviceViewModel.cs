@@ -120,7 +120,7 @@ public sealed partial class DeviceViewModel : ObservableObject, IDisposable
     public string UsbId { get; }
 
     /// <summary>Whether the monitor keeps active/error counters the program can reset.</summary>
-    public bool HasSettings => Device.Info.Capabilities.HasFlag(MonitorCapabilities.ResetSettings);
+    public bool HasSettings => Device.Info.Capabilities.HasFlag(MonitorCapabilities.Settings);
 
     /// <summary>Serial, firmware and board on one line, under the USB name.</summary>
     public string Summary => $"Serial {Serial} · firmware {FirmwareVersion} · {Board}";

@@ -153,13 +153,13 @@ public sealed partial class LevelsPaneViewModel(MonitorDevice device) : Observab
             return FrameKind.Output;
         }
         var status = portStatus[port];
-        // RDM mode always polls the output and Dmx1990 always the input; any other mode follows
+        // Output mode always polls the output and Input mode always the input; any other mode follows
         // the reported direction.
         return status.Mode switch
         {
-            PortMode.Rdm => FrameKind.Output,
-            PortMode.Dmx1990 => FrameKind.Input,
-            _ => status.Direction == PortDirection.Input ? FrameKind.Input : FrameKind.Output,
+            PortMode.Output => FrameKind.Output,
+            PortMode.Input => FrameKind.Received,
+            _ => status.Direction == PortDirection.Input ? FrameKind.Received : FrameKind.Output,
         };
     }
 

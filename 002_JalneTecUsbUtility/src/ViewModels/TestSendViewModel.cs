@@ -24,8 +24,8 @@ public sealed partial class TestSendViewModel : ObservableObject
 
     /// <summary>The order the patterns are offered in, fixed rather than following the enum.</summary>
     private static readonly TestPattern[] PatternOrder =
-    [TestPattern.Steady, TestPattern.Blackout, TestPattern.Checkerboard,
-        TestPattern.Chase, TestPattern.Ramp, TestPattern.Sine];
+    [TestPattern.All, TestPattern.Off, TestPattern.Red,
+        TestPattern.Green, TestPattern.Blue, TestPattern.Sine];
 
     /// <summary>The patterns, as the list names, in <see cref="PatternIndex"/> order.</summary>
     public IReadOnlyList<string> Patterns { get; } =
@@ -63,7 +63,7 @@ public sealed partial class TestSendViewModel : ObservableObject
     {
         this.device = device;
         this.ui = ui;
-        IsAvailable = device.Info.Capabilities.HasFlag(Protocol.MonitorCapabilities.CanSend);
+        IsAvailable = device.Info.Capabilities.HasFlag(Protocol.MonitorCapabilities.TestSend);
         StartStopCommand = new AsyncRelayCommand(StartStopAsync, () => CanStart || IsTesting);
     }
 
@@ -431,7 +431,7 @@ public sealed partial class TestSendViewModel : ObservableObject
     private static double Or(double value, double fallback) => double.IsNaN(value) ? fallback : value;
 
     /// <summary>What the controls say: the pattern and range testing now, or that all is 0.</summary>
-    private string SendingText() => Pattern == TestPattern.Blackout
+    private string SendingText() => Pattern == TestPattern.Off
         ? "Sending all channels at 0."
         : $"{Pattern} on channels {From}–{To} at {LevelText}; the rest at 0.";
 

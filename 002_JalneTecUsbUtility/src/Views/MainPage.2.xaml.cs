@@ -97,7 +97,7 @@ public sealed partial class MainPage : Page
         var root = new Grid();
         root.Children.Add(card);
         root.Children.Add(selection);
-        root.Tapped += PortCard_Tapped;
+        root.Tapped += OnPortTapped;
         return root;
     }
 

@@ -20,5 +20,38 @@ namespace JalneTec.UsbUtility.Views
 {	
 	public sealed partial class MainPage : Page
 	{
+		// The template builder and click handlers that InitializeComponent names: each one hands
+		// over to the page's own template or handler.
+		private UIElement Build_PagΞ0_GriΞ3_GriΞ1_GriΞ0_IteCon_IteTemΞ0_DatTem(object owner, Uno.UI.TemplateMaterializationSettings settings)
+			=> CreatePortCard();
+
+		private static bool TryGetInstance_xBind_3(MainPage page, out object? value) => (value = page.ViewModel?.VersionText) is not null;
+
+		private static bool TryGetInstance_xBind_5(MainPage page, out object? value) => (value = page.ViewModel?.RestartToUpdateCommand) is not null;
+
+		private static bool TryGetInstance_xBind_13(MainPage page, out object? value) => (value = page.ViewModel?.Devices) is not null;
+
+		private static class __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0
+		{
+			public sealed class __PagΞ0_GriΞ0_BorΞ0_GriΞ1_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			{
+				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnBootDriveFirmware(sender, e);
+			}
+
+			public sealed class __PagΞ0_GriΞ1_GriΞ1_HypBut_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			{
+				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnAbout(sender, e);
+			}
+
+			public sealed class __PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ0_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			{
+				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnSettings(sender, e);
+			}
+
+			public sealed class __PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ1_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			{
+				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnFirmware(sender, e);
+			}
+		}
 	}
 }

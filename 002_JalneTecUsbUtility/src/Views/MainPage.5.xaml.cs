@@ -5,7 +5,7 @@ using System.Runtime.Loader;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalneTec.UsbUtility.Services;
-using JalneTec.UsbUtility.Device.Device;
+using JalneTec.UsbUtility.Device;
 using Haukcode.Rdm;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

@@ -48,7 +48,7 @@ namespace JalneTec.UsbUtility.Views
 		{
 			Grid.SetColumn(button, 1);
 			button.Style = GetResource<Style>("CompactButton");
-			button.Click += BootDriveButton_Click;
+			button.Click += OnBootDriveFirmware;
 		}
 
 		private void ConfigureBootDriveBorder(Border border)
@@ -73,7 +73,7 @@ namespace JalneTec.UsbUtility.Views
 		private void ConfigureHyperlinkButton(HyperlinkButton hyperlinkButton)
 		{
 			Grid.SetColumn(hyperlinkButton, 1);
-			hyperlinkButton.Click += HyperlinkButton_Click;
+			hyperlinkButton.Click += OnAbout;
 		}
 
 		private void ConfigureUpdateButton(Button button)

@@ -27,7 +27,7 @@ namespace JalneTec.UsbUtility.Views
         private Button CreateSettingsButton()
         {
             var button = new Button { Style = Resource<Style>("CompactButton") };
-            button.Click += SettingsButton_Click;
+            button.Click += OnSettings;
             button.SetBinding(UIElement.VisibilityProperty, Visible("HasSettings"));
             ToolTipService.SetToolTip(button, "What the device keeps across power cycles");
             return button;
@@ -36,7 +36,7 @@ namespace JalneTec.UsbUtility.Views
         private Button CreateFirmwareButton()
         {
             var button = new Button { Style = Resource<Style>("CompactButton") };
-            button.Click += FirmwareButton_Click;
+            button.Click += OnFirmware;
             ToolTipService.SetToolTip(button, "See and install the published firmware for this interface");
             return button;
         }

@@ -15,7 +15,7 @@ namespace JalneTec.UsbUtility.Views
         /// </summary>
         private static DataTemplate CreateHealthRowTemplate()
         {
-            return new DataTemplate(() =>
+            return Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) =>
             {
                 var row = new Grid
                 {
@@ -31,11 +31,11 @@ namespace JalneTec.UsbUtility.Views
                     VerticalAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(0.0, 1.0, 0.0, 0.0),
                 };
-                badge.Children.Add(CreateSeverityDot("AccentFillColorDefaultBrush", "Info"));
-                badge.Children.Add(CreateSeverityDot("SystemFillColorCautionBrush", "Caution"));
-                badge.Children.Add(CreateSeverityDot("SystemFillColorCriticalBrush", "Critical"));
-                badge.Children.Add(CreateSeverityGlyph("i", "Info"));
-                badge.Children.Add(CreateSeverityGlyph("!", "Warning"));
+                badge.Children.Add(CreateSeverityDot("AccentFillColorDefaultBrush", "IsInfo"));
+                badge.Children.Add(CreateSeverityDot("SystemFillColorCautionBrush", "IsWarning"));
+                badge.Children.Add(CreateSeverityDot("SystemFillColorCriticalBrush", "IsError"));
+                badge.Children.Add(CreateSeverityGlyph("i", "IsInfo"));
+                badge.Children.Add(CreateSeverityGlyph("!", "IsAlert"));
                 row.Children.Add(badge);
 
                 var text = new TextBlock
@@ -48,7 +48,7 @@ namespace JalneTec.UsbUtility.Views
                 row.Children.Add(text);
 
                 var toolTip = new ToolTip();
-                toolTip.SetBinding(ContentControl.ContentProperty, CreateRowBinding("Id"));
+                toolTip.SetBinding(ContentControl.ContentProperty, CreateRowBinding("SeverityText"));
                 ToolTipService.SetToolTip(row, toolTip);
 
                 return row;

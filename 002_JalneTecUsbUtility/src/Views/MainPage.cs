@@ -22,7 +22,7 @@ namespace JalneTec.UsbUtility.Views
             new FirmwareCatalog(FirmwareCatalog.CreateClient("QuariZo")));
 
         // Item template of the device picker: the device name in semi-bold, followed by its serial.
-        private static DataTemplate CreateDeviceItemTemplate() => new DataTemplate(() =>
+        private static DataTemplate CreateDeviceItemTemplate() => Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) =>
         {
             var name = new Run { FontWeight = FontWeights.SemiBold };
             // OneTime binding reads the name once when the item is realized; later changes on the

@@ -9,7 +9,7 @@ namespace JalneTec.UsbUtility.Views
         /// </summary>
         private static ItemsPanelTemplate CreateHealthItemsPanelTemplate()
         {
-            return new ItemsPanelTemplate(() => new StackPanel
+            return Uno.UI.Helpers.MarkupHelper.CreateItemsPanelTemplate(null!, (_, _) => new StackPanel
             {
                 Spacing = 4D,
             });

@@ -23,17 +23,12 @@ public sealed partial class MainPage : Page
     {
         // ContentDialog needs a XamlRoot from an element already in the visual tree before
         // ShowAsync, otherwise showing it fails; every dialog here borrows the page's own root.
-        var dialog = new ContentDialog
+        if (ViewModel.SelectedDevice is not { } device)
+            return;
+        var dialog = new SettingsDialog(new SettingsViewModel(device.Device))
         {
-            Title = Localization.Instance.Localize("Settings_Title"),
-            PrimaryButtonText = Localization.Instance.Localize("OK"),
             XamlRoot = XamlRoot
         };
-        var page = new Settings();
-        dialog.Content = page;
-        // The settings page receives its hosting dialog after becoming its content, so it can
-        // reach the dialog while it is open.
-        page.SetStore(dialog);
         await dialog.ShowAsync();
     }
 
@@ -51,13 +46,14 @@ public sealed partial class MainPage : Page
     {
         // Both firmware dialogs share the page's view model, so device selection and state stay in
         // step with the main page.
-        var d = new Firmware { ViewModel = ViewModel };
+        if (ViewModel.SelectedDevice is not { } device)
+            return;
+        var d = new FirmwareView(new FirmwareViewModel(ViewModel, device, Catalog.Value));
         var dialog = new ContentDialog
         {
-            Title = Localization.Instance.Localize("Firmware_Title"),
+            Title = "Firmware",
             Content = d,
-            PrimaryButtonText = Localization.Instance.Localize("OK"),
-            CloseButtonText = Localization.Instance.Localize("Firmware_Cancel"),
+            CloseButtonText = "Close",
             XamlRoot = XamlRoot
         };
         // The dialog result is not acted on; OK and cancel both just close it.
@@ -69,13 +65,14 @@ public sealed partial class MainPage : Page
     /// </summary>
     private async void OnBootDriveFirmware(object sender, RoutedEventArgs e)
     {
-        var d = new BootDriveFirmware { ViewModel = ViewModel };
+        if (ViewModel.BootDrive is not { } drive)
+            return;
+        var d = new FirmwareView(new FirmwareViewModel(ViewModel, drive, Catalog.Value));
         var dialog = new ContentDialog
         {
-            Title = Localization.Instance.Localize("BootDrive_Title"),
+            Title = "Install firmware",
             Content = d,
-            PrimaryButtonText = Localization.Instance.Localize("OK"),
-            CloseButtonText = Localization.Instance.Localize("Firmware_Cancel"),
+            CloseButtonText = "Close",
             XamlRoot = XamlRoot
         };
         var r = await dialog.ShowAsync();
@@ -83,11 +80,8 @@ public sealed partial class MainPage : Page
 
     private async void OnAbout(object sender, RoutedEventArgs e)
     {
-        var dialog = new ContentDialog
+        var dialog = new AboutDialog(ViewModel)
         {
-            Title = Localization.Instance.Localize("About_Title"),
-            Content = new About(),
-            PrimaryButtonText = Localization.Instance.Localize("OK"),
             XamlRoot = XamlRoot
         };
         var r = await dialog.ShowAsync();

@@ -98,7 +98,7 @@ namespace JalneTec.UsbUtility.Views
                                 VerticalAlignment = VerticalAlignment.Center,
                             }.ApplyXamlHandler(textBlock =>
                             {
-                                textBlock.SetBinding(TextBlock.TextProperty, BindViewModel("ViewModel.Version", BindingMode.OneTime));
+                                textBlock.SetBinding(TextBlock.TextProperty, BindViewModel("ViewModel.VersionText", BindingMode.OneTime));
                             }),
                             new HyperlinkButton
                             {
@@ -119,7 +119,7 @@ namespace JalneTec.UsbUtility.Views
                             {
                                 Grid.SetColumn(button, 2);
                                 button.SetBinding(ContentControl.ContentProperty, BindViewModel("ViewModel.UpdateText"));
-                                button.SetBinding(ButtonBase.CommandProperty, BindViewModel("ViewModel.UpdateCommand", BindingMode.OneTime));
+                                button.SetBinding(ButtonBase.CommandProperty, BindViewModel("ViewModel.RestartToUpdateCommand", BindingMode.OneTime));
                                 button.SetBinding(UIElement.VisibilityProperty, BindViewModelVisibility("ViewModel.HasUpdate"));
                             }),
                         },
@@ -215,7 +215,7 @@ namespace JalneTec.UsbUtility.Views
                                     new ComboBox
                                     {
                                         MinWidth = 230.0,
-                                        ItemTemplate = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ0_GriΞ1_ComBox_IteTemΞ0_DatTem)),
+                                        ItemTemplate = CreateDeviceItemTemplate(),
                                         Style = (Style)FindResource("CompactComboBox"),
                                     }.ApplyXamlHandler(comboBox =>
                                     {
@@ -329,8 +329,8 @@ namespace JalneTec.UsbUtility.Views
                                             new ItemsControl
                                             {
                                                 Margin = new Thickness(0.0, 4.0, 0.0, 0.0),
-                                                ItemsPanel = Uno.UI.Helpers.MarkupHelper.CreateItemsPanelTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ0_GriΞ5_StaPanΞ0_IteCon_ItePanΞ0_ItePanTem)),
-                                                ItemTemplate = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ0_GriΞ5_StaPanΞ0_IteCon_IteTemΞ0_DatTem)),
+                                                ItemsPanel = CreateHealthItemsPanelTemplate(),
+                                                ItemTemplate = CreateHealthRowTemplate(),
                                             }.ApplyXamlHandler(itemsControl =>
                                             {
                                                 itemsControl.SetBinding(ItemsControl.ItemsSourceProperty, Bind("Health"));
@@ -378,7 +378,7 @@ namespace JalneTec.UsbUtility.Views
                                     new ItemsControl
                                     {
                                         VerticalAlignment = VerticalAlignment.Top,
-                                        ItemsPanel = Uno.UI.Helpers.MarkupHelper.CreateItemsPanelTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ1_GriΞ0_IteCon_ItePanΞ0_ItePanTem)),
+                                        ItemsPanel = CreateListItemsPanelTemplate(),
                                         ItemTemplate = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ1_GriΞ0_IteCon_IteTemΞ0_DatTem)),
                                     }.ApplyXamlHandler(itemsControl =>
                                     {
@@ -870,13 +870,8 @@ namespace JalneTec.UsbUtility.Views
             this.Background = (Brush)FindResource("ApplicationPageBackgroundThemeBrush");
         }
 
-        private static object FindResource(string key) => Application.Current.Resources[key];
-
         private static Binding Bind(string path, BindingMode mode = BindingMode.OneWay)
             => new Binding { Path = new PropertyPath(path), Mode = mode };
-
-        private static Binding BindVisibility(string path)
-            => new Binding { Path = new PropertyPath(path), Converter = (IValueConverter)FindResource("BoolToVisibility") };
 
         private Binding BindViewModel(string path, BindingMode mode = BindingMode.OneWay)
             => new Binding { Source = this, Path = new PropertyPath(path), Mode = mode };
