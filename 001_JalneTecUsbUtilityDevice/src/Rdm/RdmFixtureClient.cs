@@ -210,7 +210,7 @@ public sealed partial class RdmFixtureClient
     private async Task<IReadOnlyList<RdmStatus>?> ReadStatusAsync(RdmFixtureInfo fixture, CancellationToken cancellationToken)
     {
         // Only advisory-level status is requested here.
-        var messages = await TryGetAsync<StatusMessage.GetReply>(new StatusMessage.Get { StatusType = StatusTypes.StatusAdvisory }, fixture.Id, cancellationToken).ConfigureAwait(false);
+        var messages = await TryGetAsync<StatusMessage.GetReply>(new StatusMessage.Get { StatusType = StatusTypes.StStatusAdvisory }, fixture.Id, cancellationToken).ConfigureAwait(false);
         if (messages is null)
             return null;
         // Compared with true because Supported is null when the supported-parameters query failed,

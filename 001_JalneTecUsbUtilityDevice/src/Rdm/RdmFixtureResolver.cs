@@ -24,7 +24,7 @@ namespace JalneTec.UsbUtility.Device.Rdm
     {
         /// <summary>The current value with its unit, or "–" when unavailable.</summary>
         public string ValueText =>
-            Value.HasValue ? RdmText.Quantity(Value.Value, Prefix, Unit, withUnit: true) : "–";
+            Value.HasValue ? RdmText.Quantity(Value.Value, Prefix, Unit, includeUnit: true) : "–";
 
         /// <summary>The valid range with its unit, e.g. "0 to 65500 V" or "up to 100 °C".</summary>
         public string RangeText
