@@ -245,6 +245,8 @@ public sealed partial class FirmwareViewModel : ObservableObject
         {
             log.LogError(ex, "Firmware install failed");
             ProgressText = "The update did not go through: " + ex.Message;
+            // A refused file or a failed restart leaves the interface running: poll it again.
+            device?.StartPolling();
         }
         finally
         {

@@ -12,7 +12,7 @@ public sealed partial class RdmPane : UserControl
 	/// <summary>
 	/// Item layout of the fixture list, bound to a fixture view model.
 	/// </summary>
-	private static DataTemplate FixtureItemTemplate { get; } = new DataTemplate(BuildFixtureItem);
+	private static DataTemplate FixtureItemTemplate { get; } = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) => BuildFixtureItem());
 
 	/// <summary>
 	/// Builds a fresh element tree each time the template is instantiated, so no element is shared

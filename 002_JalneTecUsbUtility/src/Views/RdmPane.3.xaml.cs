@@ -9,7 +9,7 @@ namespace JalneTec.UsbUtility.Views
     {
         private static DataTemplate CreateSensorItemTemplate()
         {
-            return new DataTemplate(() =>
+            return Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) =>
             {
                 var grid = new Grid { ColumnSpacing = 12 };
                 // Fixed 180 and 110 pixel columns keep names and values aligned across rows; the
@@ -66,7 +66,7 @@ namespace JalneTec.UsbUtility.Views
 
         private static DataTemplate CreateTextItemTemplate()
         {
-            return new DataTemplate(() =>
+            return Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) =>
             {
                 // Wrapping lets long lines grow in height instead of being clipped.
                 var text = new TextBlock

@@ -1,5 +1,8 @@
 namespace JalneTec.UsbUtility.Views {
     public sealed partial class RdmPane : global::Microsoft.UI.Xaml.Controls.UserControl {
+        private const string __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b = "ms-appx:///JalneTecUsbUtility/";
+        private global::Microsoft.UI.Xaml.DependencyObject _component_0, _component_1, _component_2, _component_3, _component_4, _component_5, _component_6, _component_7, _component_8, _component_9, _component_10, _component_11, _component_12, _component_13, _component_14, _component_15, _component_16, _component_17;
+
         private sealed partial class tr
         {
             /// <summary>
@@ -340,6 +343,17 @@ namespace JalneTec.UsbUtility.Views {
             void UpdateResources();
             void StopTracking();
             void NotifyXLoad(string name);
+        }
+    }
+
+    internal static class RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions
+    {
+        public delegate void XamlApplyHandler1(global::Microsoft.UI.Xaml.Style instance);
+
+        public static global::Microsoft.UI.Xaml.Style RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b_XamlApply(this global::Microsoft.UI.Xaml.Style instance, XamlApplyHandler1 handler)
+        {
+            handler(instance);
+            return instance;
         }
     }
 }

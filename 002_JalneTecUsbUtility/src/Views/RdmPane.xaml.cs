@@ -137,7 +137,7 @@ namespace JalneTec.UsbUtility.Views
                         new Setter(Control.PaddingProperty, new Thickness(10, 5, 10, 5))
                     }
                 },
-                ItemTemplate = MarkupHelper.CreateDataTemplate(this, Build_UseConΞ0_GriΞ2_GriΞ0_LisVie_IteTemΞ0_DatTem)
+                ItemTemplate = FixtureItemTemplate
             };
             Bind(fixtureList, ItemsControl.ItemsSourceProperty, "Fixtures");
             Bind(fixtureList, Selector.SelectedItemProperty, "SelectedFixture", AppResource<IValueConverter>("PassThrough"), BindingMode.TwoWay);
@@ -303,7 +303,7 @@ namespace JalneTec.UsbUtility.Views
 
             var sensorList = new ItemsControl
             {
-                ItemTemplate = MarkupHelper.CreateDataTemplate(this, Build_UseConΞ0_GriΞ2_GriΞ2_ScrVieΞ0_BorΞ0_StaPanΞ3_StaPanΞ1_IteCon_IteTemΞ0_DatTem)
+                ItemTemplate = CreateSensorItemTemplate()
             };
             Bind(sensorList, ItemsControl.ItemsSourceProperty, "Sensors");
 
@@ -320,7 +320,7 @@ namespace JalneTec.UsbUtility.Views
 
             var statusList = new ItemsControl
             {
-                ItemTemplate = MarkupHelper.CreateDataTemplate(this, Build_UseConΞ0_GriΞ2_GriΞ2_ScrVieΞ0_BorΞ0_StaPanΞ5_StaPanΞ2_IteCon_IteTemΞ0_DatTem)
+                ItemTemplate = CreateTextItemTemplate()
             };
             Bind(statusList, ItemsControl.ItemsSourceProperty, "StatusRows");
 
