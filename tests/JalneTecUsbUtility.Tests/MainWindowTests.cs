@@ -29,11 +29,12 @@ public sealed class MainWindowTests : IDisposable
     private MainViewModel? main;
 
     /// <summary>Plugs in the interfaces, whose host program never sends, and starts the window's view model.</summary>
-    internal MainViewModel Start(int interfaces = 1, int noAccess = 0)
+    internal MainViewModel Start(int interfaces = 1, int noAccess = 0, int inBootLoader = 0, string? bootRoot = null)
     {
         SimulatedBus.Reset(new SimulationOptions
         {
-            Interfaces = interfaces, NoAccess = noAccess, BootRoot = root, UnplugFile = Path.Combine(root, "unplug"),
+            Interfaces = interfaces, NoAccess = noAccess, InBootLoader = inBootLoader, BootRoot = bootRoot ?? root,
+            UnplugFile = Path.Combine(root, "unplug"),
             ProgramOnSeconds = 0, ProgramOffSeconds = 1,
         });
         main = new MainViewModel(new DeviceScanner(new LibUsbBackend(), TimeSpan.FromMilliseconds(200)), new InlineDispatcher(),

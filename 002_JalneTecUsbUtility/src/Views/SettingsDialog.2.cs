@@ -12,7 +12,6 @@ namespace JalneTec.UsbUtility.Views
         Microsoft.UI.Xaml.Controls.TextBlock _topHintText;
         Microsoft.UI.Xaml.Controls.TextBlock _firstSectionText;
         Microsoft.UI.Xaml.Controls.CheckBox _rdmEnableCheckBox;
-        Microsoft.UI.Xaml.Controls.Grid Main;
         Microsoft.UI.Xaml.Controls.HyperlinkButton _advancedToggleButton;
         global::Microsoft.UI.Xaml.Controls.TextBlock _timingSectionText;
         global::Microsoft.UI.Xaml.Controls.TextBlock _breakLabelText;
@@ -71,13 +70,6 @@ namespace JalneTec.UsbUtility.Views
                 propertyPaths);
         }
 
-        private static void ApplyStyle(FrameworkElement element, string styleKey)
-        {
-            // Resolves the style key at runtime against the static resources; the key must exist
-            // in that resource scope or no style is applied.
-            Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(element, FrameworkElement.StyleProperty, styleKey, false, false, GlobalStaticResources.__ParseContext_);
-        }
-
         private void SetupTopHintText(TextBlock textBlock)
         {
             _topHintText = textBlock;
@@ -114,10 +106,7 @@ namespace JalneTec.UsbUtility.Views
             Grid.SetRow(button, 1);
             Grid.SetColumnSpan(button, 2);
             button.SetBinding(ContentControl.ContentProperty, CreateXBind(BindingMode.OneWay, TryGetInstance_xBind_27, null, new[] { "ViewModel.AdvancedToggleText" }));
-            // The handler holds a weak reference to the dialog, so the button's Click subscription
-            // alone does not keep the dialog alive.
-            var clickHandler = new __SettingsDialog_56dd76b858dc609cadacf07d40eb2de5.__ConDiaΞ0_ScrVieΞ0_GriΞ1_HypBut_Cli_Click_Handler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
-            button.Click += clickHandler.Invoke;
+            button.Click += OnToggleAdvanced;
         }
 
         private void SetupTimingSectionText(TextBlock textBlock)

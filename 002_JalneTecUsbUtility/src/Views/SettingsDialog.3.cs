@@ -18,15 +18,6 @@ using Microsoft.UI.Xaml.Navigation;
 namespace JalneTec.UsbUtility.Views {
 	public sealed partial class SettingsDialog
 	{
-		private interface ISettingsDialog_Bindings
-		{
-			void Initialize();
-			void Update();
-			void UpdateResources();
-			void StopTracking();
-			void NotifyXLoad(string? name);
-		}
-
 		private static readonly IValueConverter VisibilityConverter = new BoolToVisibilityConverter();
 
 		private void SetupRdmSpacingBox(NumberBox box)
@@ -135,8 +126,8 @@ namespace JalneTec.UsbUtility.Views {
 			// have loaded.
 			SetBinding(IsPrimaryButtonEnabledProperty, Bind("ViewModel.IsLoaded", BindingMode.OneWay));
 			SetBinding(IsSecondaryButtonEnabledProperty, Bind("ViewModel.IsLoaded", BindingMode.OneWay));
-			PrimaryButtonClick += ContentDialog_PrimaryButtonClick;
-			SecondaryButtonClick += ContentDialog_SecondaryButtonClick;
+			PrimaryButtonClick += OnSave;
+			SecondaryButtonClick += OnDefaults;
 		}
 
 		private Binding Bind(string path, BindingMode mode)

@@ -9,26 +9,10 @@ namespace JalneTec.UsbUtility.Views;
 /// <summary>Modal dialog that hosts settings.</summary>
 public sealed partial class SettingsDialog : ContentDialog
 {
-    public SettingsViewModel ViewModel { get; }
-
-    public SettingsDialog()
-    {
-        // Created before InitializeComponent so bindings set up during it find a non-null
-        // ViewModel.
-        ViewModel = new();
-        this.InitializeComponent();
-
-        // Assigned after InitializeComponent, because SettingsPanel exists only once the XAML has
-        // loaded.
-        this.SettingsPanel.ItemTemplate = CreateChoiceSettingTemplate();
-        this.PrimaryButtonClick += OnSave;
-        this.SecondaryButtonClick += OnDefaults;
-    }
-
     // One row per choice setting: a label and a set of radio buttons,
     // hidden while the setting is not available.
     private DataTemplate CreateChoiceSettingTemplate() =>
-        new DataTemplate(() =>
+        Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, (_, _) =>
         {
             var grid = new Grid { ColumnSpacing = 8 };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80, GridUnitType.Pixel) });
@@ -76,24 +60,6 @@ public sealed partial class SettingsDialog : ContentDialog
 
             return grid;
         });
-
-    public void OnToggleAdvanced(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) =>
-        this.ViewModel.ToggleAdvanced();
-
-    public async void OnSave(ContentDialog sender, ContentDialogButtonClickEventArgs args)
-    {
-        var deferral = args.GetDeferral();
-        ViewModel.Save();
-        deferral.Complete();
-    }
-
-    public async void OnDefaults(ContentDialog sender, ContentDialogButtonClickEventArgs args)
-    {
-        // The deferral keeps the dialog open until the reset finishes.
-        var deferral = args.GetDeferral();
-        await ViewModel.NukeAndPaveConfiguration();
-        deferral.Complete();
-    }
 
     /// <summary>
     /// Any value other than boxed true, including null, collapses the row.

@@ -20,12 +20,16 @@ namespace JalneTec.UsbUtility.Views
         {
             ViewModel = viewModel;
             this.InitializeComponent();
-            this.Loaded += (_, _) =>
+            // Assigned after InitializeComponent, because SettingsPanel exists only once the XAML has
+            // loaded.
+            this.SettingsPanel.ItemTemplate = CreateChoiceSettingTemplate();
+            this.Loaded += async (_, _) =>
             {
                 this.FitToWindow();
                 // XamlRoot is only set once the dialog is loaded, so the resize handler is
                 // attached here and detached on Unloaded.
                 XamlRoot?.Changed += OnWindowChanged;
+                await ViewModel.LoadAsync();
             };
             this.Unloaded += (_, _) => XamlRoot?.Changed -= OnWindowChanged;
         }
