@@ -67,7 +67,11 @@ public sealed class UpdateService : IUpdates
     /// <inheritdoc />
     public void ApplyAndRestart()
     {
-        if (downloaded is not null)
-            manager.ApplyUpdatesAndRestart(downloaded);
+        if (downloaded is null)
+            return;
+        // ApplyUpdatesAndRestart ends the process at once, without the window's Closed, so the log
+        // records the end here.
+        LogFile.Stop("Restarting to update to " + downloaded.Version);
+        manager.ApplyUpdatesAndRestart(downloaded);
     }
 }
