@@ -1,6 +1,7 @@
 using JalneTec.UsbUtility.Device;
 using JalneTec.UsbUtility.Device.LibUsb;
 using JalneTec.UsbUtility.Device.Protocol;
+using JalneTec.UsbUtility.Services;
 using JalneTec.UsbUtility.ViewModels;
 using LibUsbDotNet.Simulation;
 
@@ -29,7 +30,8 @@ public sealed class MainWindowTests : IDisposable
     private MainViewModel? main;
 
     /// <summary>Plugs in the interfaces, whose host program never sends, and starts the window's view model.</summary>
-    internal MainViewModel Start(int interfaces = 1, int noAccess = 0, int inBootLoader = 0, string? bootRoot = null)
+    internal MainViewModel Start(int interfaces = 1, int noAccess = 0, int inBootLoader = 0, string? bootRoot = null,
+        IUpdates? updates = null)
     {
         SimulatedBus.Reset(new SimulationOptions
         {
@@ -38,7 +40,7 @@ public sealed class MainWindowTests : IDisposable
             ProgramOnSeconds = 0, ProgramOffSeconds = 1,
         });
         main = new MainViewModel(new DeviceScanner(new LibUsbBackend(), TimeSpan.FromMilliseconds(200)), new InlineDispatcher(),
-            serialPortNames: new SerialPortNames());
+            null, updates, new SerialPortNames());
         return main;
     }
 
