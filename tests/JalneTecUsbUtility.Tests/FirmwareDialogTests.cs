@@ -55,6 +55,12 @@ public sealed class FirmwareDialogTests : IDisposable
         Assert.Equal("Done: the interface is running firmware 1.4.0.", firmware.ProgressText);
         Assert.Equal("1.4.0", main.SelectedDevice!.FirmwareVersion);
         Assert.Equal("Up to date.", firmware.DeviceStatusText);
+
+        // A second install in the same dialog goes to the interface that came back.
+        firmware.SelectedIndex = 1;
+        await firmware.InstallCommand.ExecuteAsync(null);
+        Assert.Equal("Done: the interface is running firmware 1.3.0.", firmware.ProgressText);
+        Assert.Equal("1.3.0", main.SelectedDevice!.FirmwareVersion);
     }
 
     [Fact]
@@ -66,10 +72,12 @@ public sealed class FirmwareDialogTests : IDisposable
         var firmware = new FirmwareViewModel(main, drive, Catalog());
         await firmware.LoadAsync();
         Assert.StartsWith("An RP2350 drive is what a Pico 2 shows", firmware.DeviceStatusText);
+        Assert.Equal("This board", firmware.TargetTitle);
 
         await firmware.InstallCommand.ExecuteAsync(null);
         Assert.Equal("Done: the interface is running firmware 1.4.0.", firmware.ProgressText);
         Assert.Equal("1.4.0", main.SelectedDevice!.FirmwareVersion);
+        Assert.Equal("This interface", firmware.TargetTitle);
         MainWindowTests.Until(() => main.HasBootDrive, has => !has);
     }
 

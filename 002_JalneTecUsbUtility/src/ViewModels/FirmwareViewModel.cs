@@ -21,7 +21,7 @@ public sealed partial class FirmwareViewModel : ObservableObject
     static readonly TimeSpan ComeBackTimeout = TimeSpan.FromSeconds(60);
 
     readonly MainViewModel main;
-    readonly DeviceViewModel? device;            // null when in the boot loader
+    DeviceViewModel? device;                     // null when in the boot loader
     readonly BootDrive? drive;                   // null when it is a device
     readonly FirmwareCatalog catalog;
     readonly FirmwareUpdater updater = new();
@@ -205,6 +205,8 @@ public sealed partial class FirmwareViewModel : ObservableObject
                     return;
                 }
                 main.SelectedDevice = back;
+                device = back;
+                OnPropertyChanged(nameof(TargetTitle));
                 DeviceText = back.Name + " · serial " + back.Serial;
                 ShowInstalled(back.FirmwareVersion);
                 ProgressText = "Done: the interface is running firmware " +
@@ -228,6 +230,8 @@ public sealed partial class FirmwareViewModel : ObservableObject
                     return;
                 }
                 main.SelectedDevice = back;
+                device = back;
+                OnPropertyChanged(nameof(TargetTitle));
                 DeviceText = back.Name + " · serial " + back.Serial;
                 ShowInstalled(back.FirmwareVersion);
                 ProgressText = "Done: the interface is running firmware " +
