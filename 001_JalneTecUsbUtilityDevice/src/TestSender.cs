@@ -117,7 +117,8 @@ public sealed class TestSender : IAsyncDisposable
         using var timer = new PeriodicTimer(this.ResendInterval);
         try
         {
-            while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
+            // Finished also ends a loop whose source a racing stop never saw.
+            while (!this.finished && await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
             {
                 // A refused or failed send leaves the loop and ends the test in the handlers
                 // below.

@@ -111,6 +111,22 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void PollingStartsAgainAfterTheDeviceWasGone()
+    {
+        SimulatedBus.Reset(new SimulationOptions { Interfaces = 1, BootRoot = root, UnplugFile = Path.Combine(root, "unplug") });
+        using var scanner = new DeviceScanner(new LibUsbBackend());
+        scanner.Scan();
+        using var device = new DeviceViewModel(scanner.Devices.Single(), new InlineDispatcher());
+        device.StartPolling();
+        SimulatedBus.Unplug(1);
+        Until(() => device.ErrorText, e => e == "The device is gone (unplugged?).");
+
+        device.ErrorText = null;
+        device.StartPolling();
+        Until(() => device.ErrorText, e => e == "The device is gone (unplugged?).");
+    }
+
+    [Fact]
     public void TheLevelsPaneShowsTheSelectedPortAsItWorks()
     {
         var vm = Start(interfaces: 2);
@@ -141,9 +157,11 @@ public sealed class MainWindowTests : IDisposable
         test.ToChannel = 9;
         test.Level = 200;
         test.PatternIndex = test.Patterns.ToList().IndexOf(nameof(TestPattern.Red));
+        // Picked while the first start's send is still on its way.
+        test.PatternIndex = test.Patterns.ToList().IndexOf(nameof(TestPattern.Green));
 
         Until(() => test.IsTesting, t => t);
-        var expected = TestPatterns.Build(TestPattern.Red, 4, 9, 200);
+        var expected = TestPatterns.Build(TestPattern.Green, 4, 9, 200);
         Until(() => device.LevelsPane.Values, v => v is not null && v.SequenceEqual(expected));
         Assert.Equal("Sending a test", Until(() => device.Ports[0].ActivityText, a => a == "Sending a test"));
 

@@ -26,7 +26,11 @@ public sealed class RdmPaneTests : IDisposable
         Assert.True(rdm.IsShown);
         MainWindowTests.Until(() => rdm.CanUsePort, c => c);
 
-        await Run(rdm, rdm.DiscoverCommand);
+        // Port A keeps what its sweep found while the user looks at port B.
+        var sweep = rdm.DiscoverCommand.ExecuteAsync(null);
+        device.SelectPort(1);
+        await sweep;
+        device.SelectPort(0);
         Assert.Equal(["Hazer H1", "Spot left", "Wash 1"], rdm.Fixtures.Select(f => f.Title).Order());
         var wash = rdm.Fixtures.Single(f => f.Title == "Wash 1");
         rdm.SelectedFixture = wash;

@@ -66,9 +66,10 @@ public sealed class FirmwareUpdater {
             output.Write(uf2);
             output.Flush(flushToDisk: true);
         }
-        // The chip reboots once the image has landed, so an I/O error after the file exists,
-        // or with the drive already gone, is not a failed copy.
-        catch (IOException) when (File.Exists(target) || !Directory.Exists(Path.GetDirectoryName(target))) {
+        // The chip reboots once the image has landed, so an I/O error after the whole image is in
+        // the file, or with the drive already gone, is not a failed copy.
+        catch (IOException) when (File.Exists(target) && new FileInfo(target).Length == uf2.Length
+                                  || !Directory.Exists(Path.GetDirectoryName(target))) {
         }
     }
 

@@ -96,7 +96,7 @@ public static class LogFile
             {
                 ArgumentList = { Folder },
                 UseShellExecute = false,
-            });
+            })?.Dispose();
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException)
         {

@@ -279,8 +279,8 @@ public sealed partial class DeviceViewModel : ObservableObject, IDisposable
             catch (DeviceDisconnectedException)
             {
                 // A disconnect also ends the loop, so the error stays up until StartPolling is
-                // called again.
-                Post(cancellationToken, () => ErrorText = "The device is gone (unplugged?).");
+                // called again; the loop's token is let go so that call starts a new one.
+                Post(cancellationToken, () => { ErrorText = "The device is gone (unplugged?)."; polling?.Dispose(); polling = null; });
                 break;
             }
             catch (MonitorException ex)

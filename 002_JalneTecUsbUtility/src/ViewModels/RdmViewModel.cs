@@ -209,7 +209,7 @@ public sealed partial class RdmViewModel : ObservableObject
                     silent++;
                 }
             }
-        }) || port != Port)
+        }))
         {
             return;
         }
@@ -218,6 +218,10 @@ public sealed partial class RdmViewModel : ObservableObject
         // first fixture.
         UId? previous = SelectedFixture?.Id;
         fixturesByPort[port] = found;
+        if (port != Port)
+        {
+            return;
+        }
 
         Fixtures.Clear();
         foreach (RdmFixtureViewModel f in found)

@@ -158,6 +158,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Read once, before any send, so the decision to send the layout does not change partway
         // through the save.
         var restart = this.RestartsOnSave;
+        // An earlier failed save's message does not outlive this attempt.
+        Error = null;
         // The serial port layout is left out here because the interface restarts on it; it is sent
         // on its own after every other change has been applied, so the restart cannot cut off the
         // rest.

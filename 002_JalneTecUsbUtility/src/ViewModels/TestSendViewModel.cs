@@ -224,7 +224,8 @@ public sealed partial class TestSendViewModel : ObservableObject
         sender.Ended += OnEnded;
         try
         {
-            await sender.SendAsync(BuildLevels());
+            var levels = BuildLevels();
+            await sender.SendAsync(levels);
             // The stop count decides here rather than IsTesting, which is still false while a
             // start is in flight.
             if (stops != stopsBefore)
@@ -240,6 +241,11 @@ public sealed partial class TestSendViewModel : ObservableObject
             UpdateAnimation();
             // Show the running pattern in the list.
             PatternIndex = Array.IndexOf(PatternOrder, Pattern);
+            // A change made while the first send was on its way, whose own start was dropped.
+            if (!BuildLevels().SequenceEqual(levels))
+            {
+                SendChange();
+            }
         }
         catch (MonitorRequestRefusedException)
         {
