@@ -6,6 +6,13 @@ using System.Linq;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
 
+public interface ISerialPortNames {
+    /// <summary>
+    /// Returns the serial port name for the USB device with these ids and serial number.
+    /// </summary>
+    string Find(ushort vendorId, ushort productId, string serialNumber, int host);
+}
+
 /// <summary>
 ///   Looks up the serial port name the operating system gives one of a device's serial interfaces.
 /// </summary>

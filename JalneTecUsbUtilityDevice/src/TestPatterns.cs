@@ -2,6 +2,15 @@ namespace JalneTec.UsbUtility.Device;
 
 using System;
 
+public enum TestPattern {
+    All = 0,
+    Red = 1,
+    Green = 2,
+    Blue = 3,
+    Sine = 4,
+    Off = 5,
+}
+
 /// <summary>
 ///   Test levels for the channels of a DMX port.
 /// </summary>

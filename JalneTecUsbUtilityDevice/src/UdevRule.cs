@@ -4,6 +4,12 @@ using System.Threading.Tasks;
 
 namespace JalneTec.UsbUtility.Device;
 
+public enum UdevRuleResult {
+    Installed = 0,
+    Cancelled = 1,
+    Failed = 2,
+}
+
 /// <summary>
 ///   The udev rules that let an ordinary user open the device on Linux, and tell ModemManager to
 ///   leave it alone.
