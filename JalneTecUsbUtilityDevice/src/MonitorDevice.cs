@@ -43,7 +43,7 @@ public sealed class MonitorDevice : IDisposable
     /// One buffer serves every read. In copies the answer out under the lock, so a later read
     /// cannot overwrite an answer already returned.
     /// </summary>
-    private readonly byte[] buffer = new byte[1024];
+    private readonly byte[] buffer = new byte[MonitorRequest.ReplyBufferSize];
 
     internal MonitorDevice(string key, ushort vendorId, ushort productId, IMonitorTransport transport)
     {
@@ -61,8 +61,8 @@ public sealed class MonitorDevice : IDisposable
     {
         // This rounds up, so 1.2 s becomes 2 s. Negative durations give 0 and anything over 600 s
         // gives 600, which keeps the cast to ushort in range.
-        ushort seconds = (ushort)Math.Clamp(Math.Ceiling(duration.TotalSeconds), 0, 600);
-        this.Out(16, seconds, []);
+        ushort seconds = (ushort)Math.Clamp(Math.Ceiling(duration.TotalSeconds), 0, MonitorRequest.IdentifyMaxSeconds);
+        this.Out(MonitorRequest.Identify, seconds, []);
     }
 
     /// <summary>
@@ -80,14 +80,14 @@ public sealed class MonitorDevice : IDisposable
             return;
         }
 
-        this.Out(17, seconds, [red, green, blue]);
+        this.Out(MonitorRequest.LedTest, seconds, [red, green, blue]);
     }
 
     /// <summary>Stops an LED test.</summary>
-    public void StopLedTest() => this.Out(17, 0, []);
+    public void StopLedTest() => this.Out(MonitorRequest.LedTest, 0, []);
 
     /// <summary>What this device is, and what it can do: the firmware's own idea of it.</summary>
-    public DeviceInfo GetInfo() => MonitorParser.ParseInfo(this.In(1));
+    public DeviceInfo GetInfo() => MonitorParser.ParseInfo(this.In(MonitorRequest.GetInfo));
 
     /// <summary>Reads the answer to <paramref name="request"/> over the control endpoint.</summary>
     private byte[] In(byte request, ushort value = 0) => this.Send(() =>
@@ -106,10 +106,10 @@ public sealed class MonitorDevice : IDisposable
 
     /// <summary>The settings that are kept in the device's own memory.</summary>
     public IReadOnlyList<SettingEntry> GetSettings()
-        => MonitorParser.ParseSettings(this.In(64));
+        => MonitorParser.ParseSettings(this.In(MonitorRequest.GetSettings));
 
     /// <summary>The state of the current RDM transaction, and its reply once it has finished.</summary>
-    public RdmResult GetRdmResult() => MonitorParser.ParseRdmResult(this.In(81));
+    public RdmResult GetRdmResult() => MonitorParser.ParseRdmResult(this.In(MonitorRequest.RdmResult));
 
     /// <summary>Runs one transfer under the device's lock, and notes when it finds the device gone.</summary>
     private T Send<T>(Func<T> transfer)
@@ -172,9 +172,9 @@ public sealed class MonitorDevice : IDisposable
     {
         ArgumentNullException.ThrowIfNull(packet);
         // The packet must be 2 to 257 bytes and begin with the RDM start code.
-        if (packet.Length is < 2 or > 257 || packet[0] != RdmStartCode)
+        if (packet.Length is < 2 or > MonitorRequest.RdmPacketMax || packet[0] != RdmStartCode)
         {
-            throw new ArgumentException($"not an RDM packet (start code 0x{RdmStartCode:X2}, at most {257} bytes)", nameof(packet));
+            throw new ArgumentException($"not an RDM packet (start code 0x{RdmStartCode:X2}, at most {MonitorRequest.RdmPacketMax} bytes)", nameof(packet));
         }
 
         ArgumentOutOfRangeException.ThrowIfNegative(port);
@@ -182,7 +182,7 @@ public sealed class MonitorDevice : IDisposable
 
         // The port goes in the low byte and the discovery flag in bit 8. For example, port 3 with
         // discovery gives 0x103.
-        this.Out(80, (ushort)(port | (discovery ? 0x100 : 0)), packet);
+        this.Out(MonitorRequest.RdmSend, (ushort)(port | (discovery ? 0x100 : 0)), packet);
     }
 
     /// <summary>
@@ -263,9 +263,9 @@ public sealed class MonitorDevice : IDisposable
     {
         ArgumentOutOfRangeException.ThrowIfNegative(port);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(port, 0xFF);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(levels.Length, 512);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(levels.Length, TestPatterns.Channels);
         // The levels are prefixed with a zero start code, so up to 513 bytes are sent.
-        this.Out(96, (ushort)port, [0, .. levels]);
+        this.Out(MonitorRequest.TestSend, (ushort)port, [0, .. levels]);
     }
 
     /// <summary>Puts the port back to what it does normally.</summary>
@@ -274,7 +274,7 @@ public sealed class MonitorDevice : IDisposable
         ArgumentOutOfRangeException.ThrowIfNegative(port);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(port, 0xFF);
         // Sending no data tells the device to end the test on that port.
-        this.Out(96, (ushort)port, []);
+        this.Out(MonitorRequest.TestSend, (ushort)port, []);
     }
 
     /// <inheritdoc cref="TestSend(int, ReadOnlySpan{byte})"/>
@@ -300,13 +300,13 @@ public sealed class MonitorDevice : IDisposable
         ArgumentOutOfRangeException.ThrowIfNegative(port);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(port, 0xFF);
         // The frame kind goes in the high byte and the port in the low byte.
-        return MonitorParser.ParseFrame(this.In(3, (ushort)(port | ((byte)kind << 8))));
+        return MonitorParser.ParseFrame(this.In(MonitorRequest.GetFrame, (ushort)(port | ((byte)kind << 8))));
     }
 
     /// <summary>
     /// This needs Info, so it throws until ReadInfo has run.
     /// </summary>
-    public DeviceStatus GetStatus() => MonitorParser.ParseStatus(this.In(2), this.Info.ProtocolVersion);
+    public DeviceStatus GetStatus() => MonitorParser.ParseStatus(this.In(MonitorRequest.GetStatus), this.Info.ProtocolVersion);
 
     /// <summary>
     /// Firmware without the Health capability is never asked, and an empty list is returned
@@ -315,7 +315,7 @@ public sealed class MonitorDevice : IDisposable
     public IReadOnlyList<HealthProblem> GetHealth()
         => !this.Info.Capabilities.HasFlag(MonitorCapabilities.Health)
             ? Array.Empty<HealthProblem>()
-            : MonitorParser.ParseHealth(this.In(5));
+            : MonitorParser.ParseHealth(this.In(MonitorRequest.GetHealth));
 
     /// <summary>Sends <paramref name="entries"/> to the device to be kept.</summary>
     /// <remarks>One request can carry at most 256 bytes.</remarks>
@@ -328,16 +328,16 @@ public sealed class MonitorDevice : IDisposable
             throw new ArgumentException("no settings to change", nameof(entries));
         }
 
-        if (data.Length > 256)
+        if (data.Length > MonitorRequest.SetSettingsMax)
         {
             throw new ArgumentException(
-                $"a settings request of {data.Length} bytes is longer than the device takes ({256})",
+                $"a settings request of {data.Length} bytes is longer than the device takes ({MonitorRequest.SetSettingsMax})",
                 nameof(entries));
         }
 
         // This writes to the device's stored settings, which is why the 256-byte limit is checked
         // first.
-        this.Out(65, 0, data);
+        this.Out(MonitorRequest.SetSettings, 0, data);
     }
 
     public void Dispose()
