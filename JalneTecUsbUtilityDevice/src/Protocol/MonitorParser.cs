@@ -69,13 +69,13 @@ public static class MonitorParser
             strings[1],
             strings[2],
             strings[3],
-            reply[1] < 10 ? 1 : Math.Max(reply[3], (byte)1)
+            reply[1] < SplitProtocol ? 1 : Math.Max(reply[3], (byte)1)
         );
     }
 
     /// <summary>Parses a GET_STATUS reply, reading the layout the device's protocol version says it has.</summary>
     public static DeviceStatus ParseStatus(ReadOnlySpan<byte> reply, int protocolVersion) =>
-        protocolVersion < 10 ? ParseStatusV9(reply) : ParseStatusV10(reply);
+        protocolVersion < SplitProtocol ? ParseStatusV9(reply) : ParseStatusV10(reply);
 
     /// <summary>Parses a GET_STATUS reply that has at least one host record, that is every v10-and-later device.</summary>
     /// <exception cref="MonitorFormatException">The reply is too short or one of the record sizes is unusable.</exception>
