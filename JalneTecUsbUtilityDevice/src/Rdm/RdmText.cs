@@ -31,21 +31,21 @@ public static class RdmText
     {
         // Digit grouping and the decimal separator follow the current culture, so '1,234.5' in one
         // locale is '1.234,5' in another.
-        var c    = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         // These four prefixes are applied to the number itself, so PrefixDeci with 195 gives
         // '19.5' and PrefixHecto with 3 gives '300', and the suffix gets no prefix letter.
-        var (n, p) = prefix switch
+        var (number, prefixSymbol) = prefix switch
         {
-            SensorDefinition.SensorPrefix.PrefixDeci  => ((value / 10d).ToString("N1", c), ""),
-            SensorDefinition.SensorPrefix.PrefixCenti => ((value / 100d).ToString("N2", c), ""),
-            SensorDefinition.SensorPrefix.PrefixDeca  => ((value * 10).ToString("N0", c), ""),
-            SensorDefinition.SensorPrefix.PrefixHecto => ((value * 100).ToString("N0", c), ""),
-            _                                => (value.ToString("N0", c), PrefixSymbol(prefix)),
+            SensorDefinition.SensorPrefix.PrefixDeci  => ((value / 10d).ToString("N1", culture), ""),
+            SensorDefinition.SensorPrefix.PrefixCenti => ((value / 100d).ToString("N2", culture), ""),
+            SensorDefinition.SensorPrefix.PrefixDeca  => ((value * 10).ToString("N0", culture), ""),
+            SensorDefinition.SensorPrefix.PrefixHecto => ((value * 100).ToString("N0", culture), ""),
+            _                                => (value.ToString("N0", culture), PrefixSymbol(prefix)),
         };
         // An unknown unit with a known prefix still leaves a suffix, for example 'k' alone.
-        var suffix = p + UnitSymbol(unit);
+        var suffix = prefixSymbol + UnitSymbol(unit);
         // Percent reads '50%', not '50 %'.
-        return includeUnit && suffix.Length > 0 ? n + (unit == SensorDefinition.SensorUnit.UnitPercent ? "" : " ") + suffix : n;
+        return includeUnit && suffix.Length > 0 ? number + (unit == SensorDefinition.SensorUnit.UnitPercent ? "" : " ") + suffix : number;
     }
 
     /// <summary>
