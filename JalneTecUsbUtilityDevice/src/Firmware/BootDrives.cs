@@ -50,13 +50,13 @@ public static class BootDrives {
         // Every folder under these bases is a candidate; only those with INFO_UF2.TXT survive
         // Read.
         string[] bases = OperatingSystem.IsMacOS() ? ["/Volumes"] : [$"/media/{user}", $"/run/media/{user}", "/media", "/mnt"];
-        foreach (string b in bases) {
+        foreach (string baseDir in bases) {
             string[] dirs;
             // A base that is missing or unreadable yields no candidates instead of stopping the
             // scan.
-            try { dirs = Directory.Exists(b) ? Directory.GetDirectories(b) : []; }
+            try { dirs = Directory.Exists(baseDir) ? Directory.GetDirectories(baseDir) : []; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { dirs = []; }
-            foreach (string d in dirs) yield return d;
+            foreach (string dir in dirs) yield return dir;
         }
     }
 }
