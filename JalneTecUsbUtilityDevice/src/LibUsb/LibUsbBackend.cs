@@ -95,7 +95,7 @@ public sealed class LibUsbBackend : IMonitorBackend
                 {
                     // The vendor reset interface is told apart from the monitor interface by its
                     // subclass of 0.
-                    if ((byte)iface.Class == 0xFF && iface.SubClass == 0 && iface.Protocol == 1)
+                    if ((byte)iface.Class == MonitorRequest.InterfaceClass && iface.SubClass == 0 && iface.Protocol == MonitorRequest.InterfaceProtocol)
                     {
                         return iface.Number;
                     }
