@@ -132,15 +132,15 @@ public sealed partial class LevelsPaneViewModel(MonitorDevice device) : Observab
         // The channels are copied into their own array, so the view keeps these values even after
         // the device reuses its buffer.
         byte[] values = frame.Channels.ToArray();
-        string age2 = sending
+        string detail = sending
             ? $"Output · {values.Length} channels · start code {frame.StartCode} · frame #{frame.Sequence:N0}"
               + (frame.Sending ? " · sending" : " · not sending now (the last frame sent)")
             : $"Received · {values.Length} channels · start code {frame.StartCode} · frame #{frame.Sequence:N0}"
-              + (frame.Age is { } age3 ? " · " + DurationText.Ago(age3) + " ago" : "")
+              + (frame.Age is { } receivedAge ? " · " + DurationText.Ago(receivedAge) + " ago" : "")
               + (frame.Receiving ? "" : " · no signal now");
         // Liveness follows the direction: an output is live while sending, an input while
         // receiving; otherwise the last frame is shown faded.
-        return new LevelsView(port, kind, values, "", age2, sending ? frame.Sending : frame.Receiving);
+        return new LevelsView(port, kind, values, "", detail, sending ? frame.Sending : frame.Receiving);
     }
 
     /// <summary>The output kind for an output port's latest output frame, the input kind for an input port's latest input frame.</summary>
