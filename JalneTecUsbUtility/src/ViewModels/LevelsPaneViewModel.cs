@@ -121,7 +121,7 @@ public sealed partial class LevelsPaneViewModel(MonitorDevice device) : Observab
         }
         // Start code 0xcc is 204, the RDM start code, so the data is an RDM packet, not channel
         // levels, and nothing is graphed.
-        if (frame.StartCode == 0xcc)
+        if (frame.StartCode == MonitorDevice.RdmStartCode)
         {
             string received = frame.Age is { } age ? " " + DurationText.Ago(age) + " ago" : "";
             string message = sending
