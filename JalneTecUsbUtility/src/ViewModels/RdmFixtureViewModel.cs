@@ -94,14 +94,14 @@ public sealed partial class RdmFixtureViewModel : ObservableObject
             var described = Details?.Personalities ?? Array.Empty<RdmPersonality>();
             // One choice for each personality the fixture counts; those without a description, or
             // before details are read, show their number alone.
-            return Enumerable.Range(1, (int)Info.PersonalityCount).Select(number =>
+            return Enumerable.Range(1, Info.PersonalityCount).Select(number =>
             {
                 var descriptive = described.FirstOrDefault(p => p.Number == number);
                 // An empty description falls back to "mode n", so a described mode always shows
                 // its footprint, for example "2: mode 2 (8 ch)".
                 return descriptive is not null
-                    ? (string)$"{number}: {(descriptive.Description.Length > 0 ? descriptive.Description : "mode " + number)} ({descriptive.Footprint} ch)"
-                    : (string)$"{number}";
+                    ? $"{number}: {(descriptive.Description.Length > 0 ? descriptive.Description : "mode " + number)} ({descriptive.Footprint} ch)"
+                    : $"{number}";
             }).ToList();
         }
     }
