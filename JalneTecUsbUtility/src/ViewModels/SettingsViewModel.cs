@@ -29,31 +29,31 @@ public sealed partial class SettingsViewModel : ObservableObject
             IReadOnlyList<(string, int)> choices = info.PortCanReceive(i)
                 ? [("Auto", 0), ("Input", 1), ("Output", 2)]
                 : [("Auto", 0), ("Output", 2)];
-            PortDirections.Add(new ChoiceSetting(1, (byte)i,
+            PortDirections.Add(new ChoiceSetting(SettingKey.PortDirection, (byte)i,
                 $"Port {PortViewModel.PortLetter(i)}", choices));
         }
         // Whether there is one serial port for both DMX ports or one per DMX port.
-        SerialPorts = new ChoiceSetting(11, 0, "Serial ports",
+        SerialPorts = new ChoiceSetting(SettingKey.SerialPortPerDmxPort, 0, "Serial ports",
             [("One for both DMX ports", 0), ("One per DMX port", 1)]);
-        OutputLossAction = new ChoiceSetting(8, 0, "Outputs",
+        OutputLossAction = new ChoiceSetting(SettingKey.OutputLossAction, 0, "Outputs",
             [("Stop", 0), ("All at 0", 1), ("All at 255", 2)]);
     }
 
     public List<ChoiceSetting> PortDirections { get; } = [];
-    public NumberSetting OutputRate { get; } = new(4, 1, "");
-    public NumberSetting InputRate { get; } = new(12, 1, "");
-    public ToggleSetting FullFrame { get; } = new(5);
-    public NumberSetting BreakUs { get; } = new(9, 1, "µs");
-    public NumberSetting MabUs { get; } = new(10, 1, "µs");
+    public NumberSetting OutputRate { get; } = new(SettingKey.OutputRate, 1, "");
+    public NumberSetting InputRate { get; } = new(SettingKey.InputRate, 1, "");
+    public ToggleSetting FullFrame { get; } = new(SettingKey.FullFrame);
+    public NumberSetting BreakUs { get; } = new(SettingKey.BreakUs, 1, "µs");
+    public NumberSetting MabUs { get; } = new(SettingKey.MabUs, 1, "µs");
     /// <summary>
     /// The unit is derived from the output timeout unit in seconds, so the number shown is in those
     /// seconds.
     /// </summary>
-    public NumberSetting OutputTimeout { get; } = new(2,
+    public NumberSetting OutputTimeout { get; } = new(SettingKey.OutputTimeout,
         SettingKey.OutputTimeoutUnit.TotalSeconds, "");
-    public ToggleSetting StopOnPortClose { get; } = new(3);
-    public ToggleSetting RdmEnable { get; } = new(6);
-    public NumberSetting RdmSpacing { get; } = new(7, 1, "");
+    public ToggleSetting StopOnPortClose { get; } = new(SettingKey.StopOnPortClose);
+    public ToggleSetting RdmEnable { get; } = new(SettingKey.RdmEnable);
+    public NumberSetting RdmSpacing { get; } = new(SettingKey.RdmSpacing, 1, "");
 
     /// <summary>How the two ports of a two-port interface are served.</summary>
     public ChoiceSetting SerialPorts { get; }
@@ -172,7 +172,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             // Drops any port B direction the user chose, so the batch never carries two entries
             // for setting 0x01 index 1.
-            entries.RemoveAll(e => e.Key == 1 && e.Index == 1);
+            entries.RemoveAll(e => e.Key == SettingKey.PortDirection && e.Index == 1);
             // Only a port that can receive offers Input (1), so this check and reset touch a port
             // B that has that choice.
             entries.Add(portB.Entry.WithValue(0));
