@@ -94,8 +94,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             // Common rows come first, so a batch lists its entries in the order the sheet shows
             // them.
-            IEnumerable<SettingRow> rows = [.. this.CommonRows, .. this.AdvancedRows];
-            return rows;
+            return [.. this.CommonRows, .. this.AdvancedRows];
         }
     }
     /// <summary>The everyday settings, always shown.</summary>
@@ -103,10 +102,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         get
         {
-            IEnumerable<SettingRow> rows = [.. this.PortDirections, this.OutputRate, this.FullFrame,
+            return [.. this.PortDirections, this.OutputRate, this.FullFrame,
                 this.InputRate, this.OutputTimeout, this.StopOnPortClose, this.OutputLossAction,
                 this.RdmEnable];
-            return rows;
         }
     }
     /// <summary>The rarely needed settings, only shown after <see cref="ShowAdvanced"/>.</summary>
