@@ -112,7 +112,7 @@ public sealed partial class TestSendViewModel : ObservableObject
 
     /// <summary>The range's last channel, 1–512.</summary>
     [ObservableProperty]
-    public partial double ToChannel { get; set; } = 512;
+    public partial double ToChannel { get; set; } = TestPatterns.Channels;
 
     /// <summary>The level, 0–255.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(LevelText))]
@@ -424,15 +424,15 @@ public sealed partial class TestSendViewModel : ObservableObject
 
     /// <summary>The first channel, 1–512, from the channel fields — an empty field counts as its end.</summary>
     private int From => (int)Math.Clamp(
-        Math.Min(Or(FromChannel, 1), Or(ToChannel, 512)),
+        Math.Min(Or(FromChannel, 1), Or(ToChannel, TestPatterns.Channels)),
         1,
-        512);
+        TestPatterns.Channels);
 
     /// <summary>The last channel, 1–512.</summary>
     private int To => (int)Math.Clamp(
-        Math.Max(Or(FromChannel, 1), Or(ToChannel, 512)),
+        Math.Max(Or(FromChannel, 1), Or(ToChannel, TestPatterns.Channels)),
         1,
-        512);
+        TestPatterns.Channels);
 
     private static double Or(double value, double fallback) => double.IsNaN(value) ? fallback : value;
 
