@@ -80,7 +80,7 @@ public sealed partial class FirmwareViewModel : ObservableObject
 
     /// <summary>The selected release's notes, as plain text.</summary>
     public string SelectedNotes =>
-        Selected is { } c ? ReleaseNotes.ToPlainText(c.Notes) : "";
+        Selected is { } release ? ReleaseNotes.ToPlainText(release.Notes) : "";
 
     public string InstallText => Selected?.Version is { } v ? "Install " + v : "Install";
 
