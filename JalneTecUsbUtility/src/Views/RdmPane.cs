@@ -1,3 +1,5 @@
+#nullable disable
+
 namespace JalneTec.UsbUtility.Views
 {
     public sealed partial class RdmPane : global::Microsoft.UI.Xaml.Controls.UserControl

@@ -1,3 +1,5 @@
+#nullable disable
+
 using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
