@@ -1,9 +1,9 @@
 namespace JalneTec.UsbUtility.Views {
     public sealed partial class RdmPane : global::Microsoft.UI.Xaml.Controls.UserControl {
         private const string __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b = "ms-appx:///JalneTecUsbUtility/";
-        private global::Microsoft.UI.Xaml.DependencyObject _component_0, _component_1, _component_2, _component_3, _component_4, _component_5, _component_6, _component_7, _component_8, _component_9, _component_10, _component_11, _component_12, _component_13, _component_14, _component_15, _component_16, _component_17;
+        private global::Microsoft.UI.Xaml.DependencyObject _rdmCardStyle, _rdmFieldLabel, _rdmButton, _discoverButton, _portWarning, _fixtureList, _refreshButton, _modelLabel, _labelTextBox, _setLabelButton, _addressLabel, _setAddressButton, _personalityLabel, _setPersonalityButton, _sensorsTitle, _refreshSensorsButton, _sensorsText, _detailCard;
 
-        private sealed partial class tr
+        private sealed partial class LayoutSetup
         {
             /// <summary>
             /// Places the detail scroller in the second column and binds its Visibility to
@@ -51,13 +51,13 @@ namespace JalneTec.UsbUtility.Views {
         }
         
         /// <summary>
-        /// Holds the resource and element setup for the pane. __that points back to the owning
-        /// RdmPane, and each method stores its element in a numbered _component_ field on that
+        /// Holds the resource and element setup for the pane. Owner points back to the owning
+        /// RdmPane, and each method stores its element in its own field on that
         /// pane.
         /// </summary>
-        private sealed class ts
+        private sealed class ComponentSetup
         {
-            public RdmPane __that;
+            public RdmPane Owner;
             public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 CardStyleHandler;
             public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 FieldLabelStyleHandler;
             public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 ButtonStyleHandler;
@@ -77,13 +77,13 @@ namespace JalneTec.UsbUtility.Views {
             }
             
             /// <summary>
-            /// Keeps the style in _component_0 and bases it on the shared CardStyle. Setters added
+            /// Keeps the style in _rdmCardStyle and bases it on the shared CardStyle. Setters added
             /// above apply on top of CardStyle, so the padding here wins over any padding CardStyle
             /// sets.
             /// </summary>
             internal void ApplyRdmCardStyle(global::Microsoft.UI.Xaml.Style __p1)
             {
-                __that.@_component_0 = __p1;
+                Owner._rdmCardStyle = __p1;
                 (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CardStyle", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
@@ -105,7 +105,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ApplyRdmFieldLabel(global::Microsoft.UI.Xaml.Style __p1)
             {
-                __that.@_component_1 = __p1;
+                Owner._rdmFieldLabel = __p1;
                 (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"FieldLabel", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
@@ -126,7 +126,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ApplyRdmButton(global::Microsoft.UI.Xaml.Style __p1)
             {
-                __that.@_component_2 = __p1;
+                Owner._rdmButton = __p1;
                 (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CompactButton", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
@@ -137,7 +137,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureDiscoverButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_3 = __p1;
+                Owner._discoverButton = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"DiscoverCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip((global::Microsoft.UI.Xaml.DependencyObject)__p1, (object)"Find the RDM fixtures on this port (they are unmuted again when it is done)");
@@ -151,7 +151,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigurePortWarning(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_4 = __p1;
+                Owner._portWarning = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.TextBlock.TextProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"PortText"});
 				// The theme brush is applied with the flag set to true, unlike the Style lookups
 				// that pass false. That flag differs for brush resources here, so keep it when
@@ -169,7 +169,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureFixtureList(global::Microsoft.UI.Xaml.Controls.ListView __p1)
             {
-                __that.@_component_5 = __p1;
+                Owner._fixtureList = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.ItemsControl.ItemsSourceProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"Fixtures"});
 				// The two-way selection binding goes through the PassThrough converter. Removing
 				// the converter changes how the selected value is handed between the list and the
@@ -185,7 +185,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureRefreshButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_6 = __p1;
+                Owner._refreshButton = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"RefreshCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip((global::Microsoft.UI.Xaml.DependencyObject)__p1, (object)"Read everything from the fixture again");
@@ -195,7 +195,7 @@ namespace JalneTec.UsbUtility.Views {
             
             internal void ConfigureModelLabel(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_7 = __p1;
+                Owner._modelLabel = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
@@ -208,7 +208,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureLabelTextBox(global::Microsoft.UI.Xaml.Controls.TextBox __p1)
             {
-                __that.@_component_8 = __p1;
+                Owner._labelTextBox = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetColumn((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 1);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"EditLabel", Mode = global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"CompactTextBox", false, false, GlobalStaticResources.__ParseContext_);
@@ -225,7 +225,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureSetLabelButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_9 = __p1;
+                Owner._setLabelButton = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetColumn((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetLabelCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
@@ -236,7 +236,7 @@ namespace JalneTec.UsbUtility.Views {
             
             internal void ConfigureAddressLabel(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_10 = __p1;
+                Owner._addressLabel = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 1);
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
@@ -249,7 +249,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureSetAddressButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_11 = __p1;
+                Owner._setAddressButton = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 1);
 				global::Microsoft.UI.Xaml.Controls.Grid.SetColumn((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetAddressCommand"});
@@ -261,7 +261,7 @@ namespace JalneTec.UsbUtility.Views {
             
             internal void ConfigurePersonalityLabel(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_12 = __p1;
+                Owner._personalityLabel = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
@@ -274,7 +274,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureSetPersonalityButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_13 = __p1;
+                Owner._setPersonalityButton = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Microsoft.UI.Xaml.Controls.Grid.SetColumn((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetPersonalityCommand"});
@@ -289,7 +289,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureSensorsTitle(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_14 = __p1;
+                Owner._sensorsTitle = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"SubTitle", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
@@ -301,7 +301,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureRefreshSensorsButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
-                __that.@_component_15 = __p1;
+                Owner._refreshSensorsButton = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"RefreshSensorsCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
@@ -310,7 +310,7 @@ namespace JalneTec.UsbUtility.Views {
             
             internal void ConfigureSensorsText(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
-                __that.@_component_16 = __p1;
+                Owner._sensorsText = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"SubTitle", false, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
@@ -323,7 +323,7 @@ namespace JalneTec.UsbUtility.Views {
             /// </summary>
             internal void ConfigureDetailCard(global::Microsoft.UI.Xaml.Controls.Border __p1)
             {
-                __that.@_component_17 = __p1;
+                Owner._detailCard = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmCardStyle", false, false, GlobalStaticResources.__ParseContext_);
 				// The DataContext binding is set after the Style is applied. Bindings set further
 				// down inside the card depend on this DataContext.
@@ -336,7 +336,7 @@ namespace JalneTec.UsbUtility.Views {
         /// <summary>
         /// Defines the contract for the Bindings class for RdmPane.
         /// </summary>
-        private interface IRdmPane_Bindings
+        private interface IRdmPaneBindings
         {
             void Initialize();
             void Update();
