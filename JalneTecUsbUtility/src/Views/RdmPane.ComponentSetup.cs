@@ -1,6 +1,6 @@
 namespace JalneTec.UsbUtility.Views {
     public sealed partial class RdmPane : global::Microsoft.UI.Xaml.Controls.UserControl {
-        private const string __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b = "ms-appx:///JalneTecUsbUtility/";
+        private const string AppBaseUri = "ms-appx:///JalneTecUsbUtility/";
         private global::Microsoft.UI.Xaml.DependencyObject _rdmCardStyle, _rdmFieldLabel, _rdmButton, _discoverButton, _portWarning, _fixtureList, _refreshButton, _modelLabel, _labelTextBox, _setLabelButton, _addressLabel, _setAddressButton, _personalityLabel, _setPersonalityButton, _sensorsTitle, _refreshSensorsButton, _sensorsText, _detailCard;
 
         private sealed partial class LayoutSetup
@@ -18,7 +18,7 @@ namespace JalneTec.UsbUtility.Views {
 				// must already be reachable from this pane, or the binding gets no converter and a
 				// bool reaches the Visibility property.
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"HasSelection", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             /// <summary>
@@ -27,12 +27,12 @@ namespace JalneTec.UsbUtility.Views {
             internal void ConfigureBottomGrid(global::Microsoft.UI.Xaml.Controls.Grid __p1)
             {
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             internal void ConfigureRootGrid(global::Microsoft.UI.Xaml.Controls.Grid __p1)
             {
-                global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+                global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             /// <summary>
@@ -45,7 +45,7 @@ namespace JalneTec.UsbUtility.Views {
             }
             internal void CompleteRoot(global::Microsoft.UI.Xaml.Controls.UserControl __p1)
             {
-                global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+                global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
         }
@@ -58,22 +58,22 @@ namespace JalneTec.UsbUtility.Views {
         private sealed class ComponentSetup
         {
             public RdmPane Owner;
-            public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 CardStyleHandler;
-            public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 FieldLabelStyleHandler;
-            public RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1 ButtonStyleHandler;
+            public RdmPaneXamlApplyExtensions.StyleApplyHandler CardStyleHandler;
+            public RdmPaneXamlApplyExtensions.StyleApplyHandler FieldLabelStyleHandler;
+            public RdmPaneXamlApplyExtensions.StyleApplyHandler ButtonStyleHandler;
             
             /// <summary>
             /// Builds the RdmCardStyle resource for Border with 12 horizontal and 10 vertical
             /// padding (Thickness(12, 10) sets left and right to 12, top and bottom to 10). Its
             /// BasedOn is filled in through the apply handler.
             /// </summary>
-            internal object GetRdmCardStyle(object __ResourceOwner_1)
+            internal object GetRdmCardStyle(object resourceOwner)
             {
                 var component = new global::Microsoft.UI.Xaml.Style() { TargetType = typeof(global::Microsoft.UI.Xaml.Controls.Border) };
                 component.Setters.Add(GlobalStaticResources.__PreserveProperties(new global::Microsoft.UI.Xaml.Setter(){Property = global::Microsoft.UI.Xaml.Controls.Border.PaddingProperty, Value = new global::Microsoft.UI.Xaml.Thickness(12d, 10d)}));
                 // The handler delegate is created once and cached in CardStyleHandler, so later
                 // lookups of this resource reuse the same delegate and do not allocate a new one.
-                return GlobalStaticResources.__PreserveProperties(RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b_XamlApply(component, CardStyleHandler ?? (CardStyleHandler = new RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1(ApplyRdmCardStyle))));
+                return GlobalStaticResources.__PreserveProperties(RdmPaneXamlApplyExtensions.XamlApply(component, CardStyleHandler ?? (CardStyleHandler = new RdmPaneXamlApplyExtensions.StyleApplyHandler(ApplyRdmCardStyle))));
             }
             
             /// <summary>
@@ -91,12 +91,12 @@ namespace JalneTec.UsbUtility.Views {
             /// Builds the RdmFieldLabel style for TextBlock with zero margin and vertical centring,
             /// so labels line up with the text box and buttons in the same grid row.
             /// </summary>
-            internal object GetRdmFieldLabel(object __ResourceOwner_1)
+            internal object GetRdmFieldLabel(object resourceOwner)
             {
                 var component = new global::Microsoft.UI.Xaml.Style() { TargetType = typeof(global::Microsoft.UI.Xaml.Controls.TextBlock) };
                 component.Setters.Add(GlobalStaticResources.__PreserveProperties(new global::Microsoft.UI.Xaml.Setter(){Property = global::Microsoft.UI.Xaml.FrameworkElement.MarginProperty, Value = new global::Microsoft.UI.Xaml.Thickness(0d)}));
                 component.Setters.Add(GlobalStaticResources.__PreserveProperties(new global::Microsoft.UI.Xaml.Setter(){Property = global::Microsoft.UI.Xaml.FrameworkElement.VerticalAlignmentProperty, Value = global::Microsoft.UI.Xaml.VerticalAlignment.Center}));
-                return GlobalStaticResources.__PreserveProperties(RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b_XamlApply(component, FieldLabelStyleHandler ?? (FieldLabelStyleHandler = new RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1(ApplyRdmFieldLabel))));
+                return GlobalStaticResources.__PreserveProperties(RdmPaneXamlApplyExtensions.XamlApply(component, FieldLabelStyleHandler ?? (FieldLabelStyleHandler = new RdmPaneXamlApplyExtensions.StyleApplyHandler(ApplyRdmFieldLabel))));
             }
             
             /// <summary>
@@ -113,11 +113,11 @@ namespace JalneTec.UsbUtility.Views {
             /// Builds the RdmButton style for Button, vertically centred. It is shared by the
             /// discover, refresh, set and sensor buttons below.
             /// </summary>
-            internal object GetRdmButton(object __ResourceOwner_1)
+            internal object GetRdmButton(object resourceOwner)
             {
                 var component = new global::Microsoft.UI.Xaml.Style() { TargetType = typeof(global::Microsoft.UI.Xaml.Controls.Button) };
                 component.Setters.Add(GlobalStaticResources.__PreserveProperties(new global::Microsoft.UI.Xaml.Setter(){Property = global::Microsoft.UI.Xaml.FrameworkElement.VerticalAlignmentProperty, Value = global::Microsoft.UI.Xaml.VerticalAlignment.Center}));
-                return GlobalStaticResources.__PreserveProperties(RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b_XamlApply(component, ButtonStyleHandler ?? (ButtonStyleHandler = new RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions.XamlApplyHandler1(ApplyRdmButton))));
+                return GlobalStaticResources.__PreserveProperties(RdmPaneXamlApplyExtensions.XamlApply(component, ButtonStyleHandler ?? (ButtonStyleHandler = new RdmPaneXamlApplyExtensions.StyleApplyHandler(ApplyRdmButton))));
             }
             
             /// <summary>
@@ -141,7 +141,7 @@ namespace JalneTec.UsbUtility.Views {
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"DiscoverCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip((global::Microsoft.UI.Xaml.DependencyObject)__p1, (object)"Find the RDM fixtures on this port (they are unmuted again when it is done)");
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -158,7 +158,7 @@ namespace JalneTec.UsbUtility.Views {
 				// copying this call.
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.TextBlock.ForegroundProperty, (object)"SystemFillColorCriticalBrush", true, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CannotUsePort", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -176,7 +176,7 @@ namespace JalneTec.UsbUtility.Views {
 				// view model.
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SelectedFixture", Mode = global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay, Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"PassThrough", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.BorderBrushProperty, (object)"CardStrokeColorDefaultBrush", true, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -189,7 +189,7 @@ namespace JalneTec.UsbUtility.Views {
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"RefreshCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip((global::Microsoft.UI.Xaml.DependencyObject)__p1, (object)"Read everything from the fixture again");
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -197,7 +197,7 @@ namespace JalneTec.UsbUtility.Views {
             {
                 Owner._modelLabel = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -215,7 +215,7 @@ namespace JalneTec.UsbUtility.Views {
 				// The same CanSetLabel flag drives both the text box and its set button, so the
 				// user cannot type a label that cannot be sent.
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.IsEnabledProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CanSetLabel"});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -230,7 +230,7 @@ namespace JalneTec.UsbUtility.Views {
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetLabelCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.IsEnabledProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CanSetLabel"});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -239,7 +239,7 @@ namespace JalneTec.UsbUtility.Views {
                 Owner._addressLabel = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 1);
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -255,7 +255,7 @@ namespace JalneTec.UsbUtility.Views {
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetAddressCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.IsEnabledProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CanSetAddress"});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -264,7 +264,7 @@ namespace JalneTec.UsbUtility.Views {
                 Owner._personalityLabel = __p1;
                 global::Microsoft.UI.Xaml.Controls.Grid.SetRow((global::Microsoft.UI.Xaml.FrameworkElement)__p1, 2);
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmFieldLabel", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -280,7 +280,7 @@ namespace JalneTec.UsbUtility.Views {
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SetPersonalityCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.IsEnabledProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CanSetPersonality"});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -291,7 +291,7 @@ namespace JalneTec.UsbUtility.Views {
             {
                 Owner._sensorsTitle = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"SubTitle", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -304,7 +304,7 @@ namespace JalneTec.UsbUtility.Views {
                 Owner._refreshSensorsButton = __p1;
                 global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"RefreshSensorsCommand"});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"RdmButton", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -312,7 +312,7 @@ namespace JalneTec.UsbUtility.Views {
             {
                 Owner._sensorsText = __p1;
                 global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, (object)"SubTitle", false, false, GlobalStaticResources.__ParseContext_);
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
             
@@ -328,7 +328,7 @@ namespace JalneTec.UsbUtility.Views {
 				// The DataContext binding is set after the Style is applied. Bindings set further
 				// down inside the card depend on this DataContext.
 				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.FrameworkElement.DataContextProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SelectedFixture"});
-				global::Uno.UI.FrameworkElementHelper.SetBaseUri((global::Microsoft.UI.Xaml.FrameworkElement)__p1, __baseUri_RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b);
+				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
         }
@@ -346,11 +346,11 @@ namespace JalneTec.UsbUtility.Views {
         }
     }
 
-    internal static class RdmPane_bd0b8c8e2389910d1865ecd3f1f2768bXamlApplyExtensions
+    internal static class RdmPaneXamlApplyExtensions
     {
-        public delegate void XamlApplyHandler1(global::Microsoft.UI.Xaml.Style instance);
+        public delegate void StyleApplyHandler(global::Microsoft.UI.Xaml.Style instance);
 
-        public static global::Microsoft.UI.Xaml.Style RdmPane_bd0b8c8e2389910d1865ecd3f1f2768b_XamlApply(this global::Microsoft.UI.Xaml.Style instance, XamlApplyHandler1 handler)
+        public static global::Microsoft.UI.Xaml.Style XamlApply(this global::Microsoft.UI.Xaml.Style instance, StyleApplyHandler handler)
         {
             handler(instance);
             return instance;
