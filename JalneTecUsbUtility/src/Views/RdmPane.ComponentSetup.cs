@@ -17,7 +17,7 @@ namespace JalneTec.UsbUtility.Views {
 				// The converter is looked up by key at setup time. A BoolToVisibility resource
 				// must already be reachable from this pane, or the binding gets no converter and a
 				// bool reaches the Visibility property.
-				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"HasSelection", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
+				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"HasSelection", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
@@ -84,7 +84,7 @@ namespace JalneTec.UsbUtility.Views {
             internal void ApplyRdmCardStyle(global::Microsoft.UI.Xaml.Style __p1)
             {
                 Owner._rdmCardStyle = __p1;
-                (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CardStyle", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
+                __p1.BasedOn = (global::Microsoft.UI.Xaml.Style)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CardStyle", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
             /// <summary>
@@ -106,7 +106,7 @@ namespace JalneTec.UsbUtility.Views {
             internal void ApplyRdmFieldLabel(global::Microsoft.UI.Xaml.Style __p1)
             {
                 Owner._rdmFieldLabel = __p1;
-                (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"FieldLabel", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
+                __p1.BasedOn = (global::Microsoft.UI.Xaml.Style)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"FieldLabel", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
             /// <summary>
@@ -127,7 +127,7 @@ namespace JalneTec.UsbUtility.Views {
             internal void ApplyRdmButton(global::Microsoft.UI.Xaml.Style __p1)
             {
                 Owner._rdmButton = __p1;
-                (__p1).BasedOn = (global::Microsoft.UI.Xaml.Style)(object)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CompactButton", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
+                __p1.BasedOn = (global::Microsoft.UI.Xaml.Style)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"CompactButton", typeof(global::Microsoft.UI.Xaml.Style), GlobalStaticResources.__ParseContext_);
             }
             
             /// <summary>
@@ -157,7 +157,7 @@ namespace JalneTec.UsbUtility.Views {
 				// that pass false. That flag differs for brush resources here, so keep it when
 				// copying this call.
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.TextBlock.ForegroundProperty, (object)"SystemFillColorCriticalBrush", true, false, GlobalStaticResources.__ParseContext_);
-				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CannotUsePort", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
+				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"CannotUsePort", Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"BoolToVisibility", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
             }
@@ -174,7 +174,7 @@ namespace JalneTec.UsbUtility.Views {
 				// The two-way selection binding goes through the PassThrough converter. Removing
 				// the converter changes how the selected value is handed between the list and the
 				// view model.
-				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SelectedFixture", Mode = global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay, Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)(global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"PassThrough", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
+				global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, new global::Microsoft.UI.Xaml.Data.Binding(){Path = (global::Microsoft.UI.Xaml.PropertyPath)"SelectedFixture", Mode = global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay, Converter = (global::Microsoft.UI.Xaml.Data.IValueConverter)global::Uno.UI.ResourceResolverSingleton.Instance.ResolveResourceStatic((object)"PassThrough", typeof(global::Microsoft.UI.Xaml.Data.IValueConverter), GlobalStaticResources.__ParseContext_)});
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource((global::Microsoft.UI.Xaml.DependencyObject)__p1, global::Microsoft.UI.Xaml.Controls.Control.BorderBrushProperty, (object)"CardStrokeColorDefaultBrush", true, false, GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, AppBaseUri);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
