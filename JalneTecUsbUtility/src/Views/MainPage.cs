@@ -1,52 +1,89 @@
-using System;
-using Microsoft.UI.Text;
+using JalneTec.UsbUtility.ViewModels;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Navigation;
-using JalneTec.UsbUtility.ViewModels;
-using JalneTec.UsbUtility.Device.Firmware;
-namespace JalneTec.UsbUtility.Views
+
+namespace JalneTec.UsbUtility.Views;
+
+public sealed partial class MainPage : Page
 {
-    public sealed partial class MainPage : global::Microsoft.UI.Xaml.Controls.Page
+    public MainPage(MainViewModel viewModel)
     {
-        /// <summary>
-        /// Created on first access only, so the catalog and its client are built once per process
-        /// and shared by every page instance, not per navigation.
-        /// </summary>
-        private static readonly Lazy<FirmwareCatalog> Catalog = new(() =>
-            new FirmwareCatalog(FirmwareCatalog.CreateClient("QuariZo")));
+        ViewModel = viewModel;
+        this.InitializeComponent();
+    }
 
-        // Item template of the device picker: the device name in semi-bold, followed by its serial.
-        private static DataTemplate CreateDeviceItemTemplate() => Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(null!, (_, _) =>
+    public MainViewModel ViewModel { get; }
+
+    /// <summary>
+    /// Handlers are async void as event handlers, so an exception here goes unobserved by any
+    /// caller.
+    /// </summary>
+    private async void OnSettings(object sender, RoutedEventArgs e)
+    {
+        // ContentDialog needs a XamlRoot from an element already in the visual tree before
+        // ShowAsync, otherwise showing it fails; every dialog here borrows the page's own root.
+        if (ViewModel.SelectedDevice is not { } device)
+            return;
+        var dialog = new SettingsDialog(new SettingsViewModel(device.Device))
         {
-            var name = new Run { FontWeight = FontWeights.SemiBold };
-            // OneTime binding reads the name once when the item is realized; later changes on the
-            // view model will not refresh the row.
-            BindingOperations.SetBinding(name, Run.TextProperty, new Binding
-            {
-                Path = new PropertyPath(nameof(DeviceViewModel.Name)),
-                Mode = BindingMode.OneTime
-            });
+            XamlRoot = XamlRoot
+        };
+        await dialog.ShowAsync();
+    }
 
-            var serial = new Run();
-            BindingOperations.SetBinding(serial, Run.TextProperty, new Binding
-            {
-                Path = new PropertyPath(nameof(DeviceViewModel.Serial)),
-                Mode = BindingMode.OneTime
-            });
+    private void OnPortTapped(object sender, TappedRoutedEventArgs e)
+    {
+        if (sender is FrameworkElement fe && fe.DataContext is PortViewModel port)
+        {
+            // With no device selected the tap does nothing; the port is passed by its index, not
+            // by its view model.
+            ViewModel.SelectedDevice?.SelectPort(port.Index);
+        }
+    }
 
-            var text = new TextBlock();
-            text.Inlines.Add(name);
-            // Separate space run keeps name and serial apart, since adjacent runs render with no
-            // gap.
-            text.Inlines.Add(new Run { Text = " " });
-            text.Inlines.Add(serial);
-            return text;
-        });
+    private async void OnFirmware(object sender, RoutedEventArgs e)
+    {
+        // Both firmware dialogs share the page's view model, so device selection and state stay in
+        // step with the main page.
+        if (ViewModel.SelectedDevice is not { } device)
+            return;
+        var d = new FirmwareView(new FirmwareViewModel(ViewModel, device, Catalog.Value));
+        var dialog = new ContentDialog
+        {
+            Title = "Firmware",
+            Content = d,
+            CloseButtonText = "Close",
+            XamlRoot = XamlRoot
+        };
+        // The dialog result is not acted on; OK and cancel both just close it.
+        var r = await dialog.ShowAsync();
+    }
+
+    /// <summary>
+    /// Opens the boot drive firmware update dialog.
+    /// </summary>
+    private async void OnBootDriveFirmware(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.BootDrive is not { } drive)
+            return;
+        var d = new FirmwareView(new FirmwareViewModel(ViewModel, drive, Catalog.Value));
+        var dialog = new ContentDialog
+        {
+            Title = "Install firmware",
+            Content = d,
+            CloseButtonText = "Close",
+            XamlRoot = XamlRoot
+        };
+        var r = await dialog.ShowAsync();
+    }
+
+    private async void OnAbout(object sender, RoutedEventArgs e)
+    {
+        var dialog = new AboutDialog(ViewModel)
+        {
+            XamlRoot = XamlRoot
+        };
+        var r = await dialog.ShowAsync();
     }
 }
