@@ -31,24 +31,24 @@ namespace JalneTec.UsbUtility.Views
 
 		private static bool TryGetInstance_xBind_13(MainPage page, out object? value) => (value = page.ViewModel?.Devices) is not null;
 
-		private static class __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0
+		private static class ClickHandlers
 		{
-			public sealed class __PagΞ0_GriΞ0_BorΞ0_GriΞ1_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			public sealed class BootDriveFirmwareClickHandler(Uno.UI.DataBinding.ManagedWeakReference owner)
 			{
 				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnBootDriveFirmware(sender, e);
 			}
 
-			public sealed class __PagΞ0_GriΞ1_GriΞ1_HypBut_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			public sealed class AboutClickHandler(Uno.UI.DataBinding.ManagedWeakReference owner)
 			{
 				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnAbout(sender, e);
 			}
 
-			public sealed class __PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ0_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			public sealed class SettingsClickHandler(Uno.UI.DataBinding.ManagedWeakReference owner)
 			{
 				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnSettings(sender, e);
 			}
 
-			public sealed class __PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ1_But_Cli_Click_Handler(Uno.UI.DataBinding.ManagedWeakReference owner)
+			public sealed class FirmwareClickHandler(Uno.UI.DataBinding.ManagedWeakReference owner)
 			{
 				public void Invoke(object sender, RoutedEventArgs e) => (owner.Target as MainPage)?.OnFirmware(sender, e);
 			}

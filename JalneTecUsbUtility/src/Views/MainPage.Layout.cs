@@ -71,7 +71,7 @@ namespace JalneTec.UsbUtility.Views
                                 }.ApplyXamlHandler(button =>
                                 {
                                     Grid.SetColumn(button, 1);
-                                    var handler = new __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0.__PagΞ0_GriΞ0_BorΞ0_GriΞ1_But_Cli_Click_Handler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
+                                    var handler = new ClickHandlers.BootDriveFirmwareClickHandler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
                                     button.Click += handler.Invoke;
                                 }),
                             },
@@ -109,7 +109,7 @@ namespace JalneTec.UsbUtility.Views
                             }.ApplyXamlHandler(button =>
                             {
                                 Grid.SetColumn(button, 1);
-                                var handler = new __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0.__PagΞ0_GriΞ1_GriΞ1_HypBut_Cli_Click_Handler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
+                                var handler = new ClickHandlers.AboutClickHandler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
                                 button.Click += handler.Invoke;
                             }),
                             new Button
@@ -250,7 +250,7 @@ namespace JalneTec.UsbUtility.Views
                                                 Style = (Style)FindResource("CompactButton"),
                                             }.ApplyXamlHandler(button =>
                                             {
-                                                var handler = new __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0.__PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ0_But_Cli_Click_Handler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
+                                                var handler = new ClickHandlers.SettingsClickHandler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
                                                 button.Click += handler.Invoke;
                                                 button.SetBinding(UIElement.VisibilityProperty, BindVisibility("HasSettings"));
                                                 ToolTipService.SetToolTip(button, "What the device keeps across power cycles");
@@ -261,7 +261,7 @@ namespace JalneTec.UsbUtility.Views
                                                 Style = (Style)FindResource("CompactButton"),
                                             }.ApplyXamlHandler(button =>
                                             {
-                                                var handler = new __MainPage_a7514eaeaf13a8c3dc229b06d92af5e0.__PagΞ0_GriΞ3_GriΞ0_GriΞ3_StaPanΞ1_But_Cli_Click_Handler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
+                                                var handler = new ClickHandlers.FirmwareClickHandler(((Uno.UI.DataBinding.IWeakReferenceProvider)this).WeakReference);
                                                 button.Click += handler.Invoke;
                                                 ToolTipService.SetToolTip(button, "See and install the published firmware for this interface");
                                             }),
