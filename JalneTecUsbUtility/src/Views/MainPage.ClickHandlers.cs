@@ -22,14 +22,14 @@ namespace JalneTec.UsbUtility.Views
 	{
 		// The template builder and click handlers that InitializeComponent names: each one hands
 		// over to the page's own template or handler.
-		private UIElement Build_PagΞ0_GriΞ3_GriΞ1_GriΞ0_IteCon_IteTemΞ0_DatTem(object owner, Uno.UI.TemplateMaterializationSettings settings)
+		private UIElement BuildPortCard(object owner, Uno.UI.TemplateMaterializationSettings settings)
 			=> CreatePortCard();
 
-		private static bool TryGetInstance_xBind_3(MainPage page, out object? value) => (value = page.ViewModel?.VersionText) is not null;
+		private static bool TryGetVersionText(MainPage page, out object? value) => (value = page.ViewModel?.VersionText) is not null;
 
-		private static bool TryGetInstance_xBind_5(MainPage page, out object? value) => (value = page.ViewModel?.RestartToUpdateCommand) is not null;
+		private static bool TryGetRestartToUpdateCommand(MainPage page, out object? value) => (value = page.ViewModel?.RestartToUpdateCommand) is not null;
 
-		private static bool TryGetInstance_xBind_13(MainPage page, out object? value) => (value = page.ViewModel?.Devices) is not null;
+		private static bool TryGetDevices(MainPage page, out object? value) => (value = page.ViewModel?.Devices) is not null;
 
 		private static class ClickHandlers
 		{

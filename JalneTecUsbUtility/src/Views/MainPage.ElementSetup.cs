@@ -64,7 +64,7 @@ namespace JalneTec.UsbUtility.Views
 		{
 			// Read once when the page is built, so later changes to the source do not update this
 			// text.
-			if (TryGetInstance_xBind_3(this, out var text))
+			if (TryGetVersionText(this, out var text))
 			{
 				textBlock.Text = Convert.ToString(text);
 			}
@@ -83,7 +83,7 @@ namespace JalneTec.UsbUtility.Views
 			button.Style = GetResource<Style>("CompactButton");
 			// The command is set only when the lookup succeeds; otherwise the button keeps no
 			// command.
-			if (TryGetInstance_xBind_5(this, out var command))
+			if (TryGetRestartToUpdateCommand(this, out var command))
 			{
 				button.Command = command as ICommand;
 			}
@@ -127,7 +127,7 @@ namespace JalneTec.UsbUtility.Views
 
 		private void ConfigureDeviceComboBox(ComboBox comboBox)
 		{
-			if (TryGetInstance_xBind_13(this, out var items))
+			if (TryGetDevices(this, out var items))
 			{
 				comboBox.ItemsSource = items;
 			}

@@ -379,7 +379,7 @@ namespace JalneTec.UsbUtility.Views
                                     {
                                         VerticalAlignment = VerticalAlignment.Top,
                                         ItemsPanel = CreateListItemsPanelTemplate(),
-                                        ItemTemplate = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, new Uno.UI.FrameworkTemplateBuilder(Build_PagΞ0_GriΞ3_GriΞ1_GriΞ0_IteCon_IteTemΞ0_DatTem)),
+                                        ItemTemplate = Uno.UI.Helpers.MarkupHelper.CreateDataTemplate(this, new Uno.UI.FrameworkTemplateBuilder(BuildPortCard)),
                                     }.ApplyXamlHandler(itemsControl =>
                                     {
                                         itemsControl.SetBinding(ItemsControl.ItemsSourceProperty, Bind("Ports"));
