@@ -48,16 +48,16 @@ public sealed partial class MainPage : Page
         // step with the main page.
         if (ViewModel.SelectedDevice is not { } device)
             return;
-        var d = new FirmwareView(new FirmwareViewModel(ViewModel, device, Catalog.Value));
+        var view = new FirmwareView(new FirmwareViewModel(ViewModel, device, Catalog.Value));
         var dialog = new ContentDialog
         {
             Title = "Firmware",
-            Content = d,
+            Content = view,
             CloseButtonText = "Close",
             XamlRoot = XamlRoot
         };
         // The dialog result is not acted on; OK and cancel both just close it.
-        var r = await dialog.ShowAsync();
+        await dialog.ShowAsync();
     }
 
     /// <summary>
@@ -67,15 +67,15 @@ public sealed partial class MainPage : Page
     {
         if (ViewModel.BootDrive is not { } drive)
             return;
-        var d = new FirmwareView(new FirmwareViewModel(ViewModel, drive, Catalog.Value));
+        var view = new FirmwareView(new FirmwareViewModel(ViewModel, drive, Catalog.Value));
         var dialog = new ContentDialog
         {
             Title = "Install firmware",
-            Content = d,
+            Content = view,
             CloseButtonText = "Close",
             XamlRoot = XamlRoot
         };
-        var r = await dialog.ShowAsync();
+        await dialog.ShowAsync();
     }
 
     private async void OnAbout(object sender, RoutedEventArgs e)
@@ -84,6 +84,6 @@ public sealed partial class MainPage : Page
         {
             XamlRoot = XamlRoot
         };
-        var r = await dialog.ShowAsync();
+        await dialog.ShowAsync();
     }
 }
