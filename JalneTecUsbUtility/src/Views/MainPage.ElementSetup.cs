@@ -60,7 +60,7 @@ namespace JalneTec.UsbUtility.Views
 			border.Background = GetResource<Brush>("SystemFillColorAttentionBackgroundBrush");
 		}
 
-		private void ConfigureOneTimeText(TextBlock textBlock)
+		private void ConfigureVersionText(TextBlock textBlock)
 		{
 			// Read once when the page is built, so later changes to the source do not update this
 			// text.
@@ -70,7 +70,7 @@ namespace JalneTec.UsbUtility.Views
 			}
 		}
 
-		private void ConfigureHyperlinkButton(HyperlinkButton hyperlinkButton)
+		private void ConfigureAboutButton(HyperlinkButton hyperlinkButton)
 		{
 			Grid.SetColumn(hyperlinkButton, 1);
 			hyperlinkButton.Click += OnAbout;
