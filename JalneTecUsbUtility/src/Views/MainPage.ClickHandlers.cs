@@ -22,7 +22,7 @@ namespace JalneTec.UsbUtility.Views
 	{
 		// The template builder and click handlers that InitializeComponent names: each one hands
 		// over to the page's own template or handler.
-		private UIElement BuildPortCard(object owner, Uno.UI.TemplateMaterializationSettings settings)
+		private UIElement BuildPortCard(object? owner, Uno.UI.TemplateMaterializationSettings settings)
 			=> CreatePortCard();
 
 		private static bool TryGetVersionText(MainPage page, out object? value) => (value = page.ViewModel?.VersionText) is not null;

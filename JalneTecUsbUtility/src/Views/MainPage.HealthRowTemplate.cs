@@ -89,7 +89,7 @@ namespace JalneTec.UsbUtility.Views
             };
         }
 
-        private static Brush LookupBrush(string resourceKey)
+        private static Brush? LookupBrush(string resourceKey)
         {
             return Application.Current.Resources.TryGetValue(resourceKey, out var value)
                 ? value as Brush
